@@ -51,7 +51,7 @@ namespace DalviLio
 				// token.
 				this.BeginPolling(_pollingToken.Token).ContinueWith((task) =>
 				{
-					Log.WriteLine(LogLevel.Warning, "BeginPolling Error", task.Exception);
+					Log.WriteLine(LogLevel.Warn, "BeginPolling Error", task.Exception);
 					return;
 				}, TaskContinuationOptions.OnlyOnFaulted);
 			}
@@ -60,7 +60,7 @@ namespace DalviLio
 				// File logging is forced on just for this entry and then switched off, whatever
 				// the Logging setting says.
 				Log.LogToFile = true;
-				Log.WriteLine(LogLevel.Warning, "Reload Error", error);
+				Log.WriteLine(LogLevel.Warn, "Reload Error", error);
 				Log.LogToFile = false;
 			}
 		}
@@ -93,7 +93,7 @@ namespace DalviLio
 			Log.WriteLine(LogLevel.Debug, executableName + " " + version, null);
 			if (Log.LogToFile)
 			{
-				Log.WriteLine(LogLevel.Status, new string('-', 40), null);
+				Log.WriteLine(LogLevel.Info, new string('-', 40), null);
 			}
 		}
 
@@ -103,7 +103,7 @@ namespace DalviLio
 			// restarts it.
 			if (!string.IsNullOrEmpty(this._settings.EmailService?.Server))
 			{
-				Log.WriteLine(LogLevel.Status, "Polling started", null);
+				Log.WriteLine(LogLevel.Info, "Polling started", null);
 				int errors = 0;
 				while (!token.IsCancellationRequested)
 				{
@@ -112,7 +112,7 @@ namespace DalviLio
 			}
 			else
 			{
-				Log.WriteLine(LogLevel.Warning, "ERROR: Email Service not set", null);
+				Log.WriteLine(LogLevel.Warn, "ERROR: Email Service not set", null);
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace DalviLio
 			this._pollingToken = new CancellationTokenSource();
 			this.BeginPolling(this._pollingToken.Token).ContinueWith((task) =>
 			{
-				Log.WriteLine(LogLevel.Warning, "Exception: " + task.Exception, task.Exception);
+				Log.WriteLine(LogLevel.Warn, "Exception: " + task.Exception, task.Exception);
 				return;
 			}, TaskContinuationOptions.OnlyOnFaulted);
 		}
@@ -132,7 +132,7 @@ namespace DalviLio
 			string response = null;
 			try
 			{
-				Log.WriteLine(LogLevel.Status, "Polling: " + emailService.Server, null);
+				Log.WriteLine(LogLevel.Info, "Polling: " + emailService.Server, null);
 				response = await this.RetreiveMail(emailService, token).ConfigureAwait(false);
 			}
 			catch (Exception)
@@ -159,7 +159,7 @@ namespace DalviLio
 					}
 					catch (Exception evt)
 					{
-						Log.WriteLine(LogLevel.Warning, string.Format("Sending mail with {0} failed (i): {1}", emailMessage.EmailServer, evt.Message), evt);
+						Log.WriteLine(LogLevel.Warn, string.Format("Sending mail with {0} failed (i): {1}", emailMessage.EmailServer, evt.Message), evt);
 					}
 					// A failed send is still reported, with success false. A failure to report
 					// ends up in the outer catch.
@@ -175,7 +175,7 @@ namespace DalviLio
 					Log.WriteLine(LogLevel.Debug, "Retreiving email stopped", null);
 					return;
 				}
-				Log.WriteLine(LogLevel.Warning, string.Format("Sending mail with {0} failed: {1}", emailMessage?.EmailServer, exception.Message), exception);
+				Log.WriteLine(LogLevel.Warn, string.Format("Sending mail with {0} failed: {1}", emailMessage?.EmailServer, exception.Message), exception);
 				Thread.Sleep(60000);
 			}
 		}
@@ -196,14 +196,14 @@ namespace DalviLio
 		{
 			Log.WriteLine(LogLevel.Debug, "Notifying service of mail delivery", null);
 			Uri url = new Uri(Tools.AddSlash(emailService.Server) + "MailSend");
-			Log.WriteLine(LogLevel.Status, "Calling url: " + url, null);
+			Log.WriteLine(LogLevel.Info, "Calling url: " + url, null);
 			KeyValuePair<string, string>[] keyValuePairs2 = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("login", emailService.Username), new KeyValuePair<string, string>("password", emailService.PasswordHash), new KeyValuePair<string, string>("mailId", "" + messageId), new KeyValuePair<string, string>("success", success ? "true" : "false") };
 			FormUrlEncodedContent formData2 = new FormUrlEncodedContent(keyValuePairs2);
 			string response = await (await new HttpClient
 			{
 				Timeout = new TimeSpan(0, 2, 0)
 			}.PostAsync(url, formData2, token)).Content.ReadAsStringAsync();
-			Log.WriteLine(LogLevel.Status, "Service notified: " + response, null);
+			Log.WriteLine(LogLevel.Info, "Service notified: " + response, null);
 		}
 
 		private async Task SendMail(EmailServer mailEntrySMTPServer, EmailMessage message, CancellationToken token)
@@ -294,7 +294,7 @@ namespace DalviLio
 				}
 				catch { }
 			}
-			Log.WriteLine(LogLevel.Status, "Mail Send", null);
+			Log.WriteLine(LogLevel.Info, "Mail Send", null);
 		}
 
 		public void Start()
@@ -326,7 +326,7 @@ namespace DalviLio
 			}
 			catch (Exception error)
 			{
-				Log.WriteLine(LogLevel.Warning, "Update failed: " + error.Message, error);
+				Log.WriteLine(LogLevel.Warn, "Update failed: " + error.Message, error);
 			}
 			return false;
 		}
