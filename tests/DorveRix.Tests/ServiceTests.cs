@@ -10,9 +10,12 @@ namespace DalviLio.Tests
 	{
 		public static readonly string Folder = Path.GetDirectoryName(typeof(DorveRix).Assembly.Location);
 
-		public static void WriteSettings(string json)
+		internal static void WriteSettings(string json)
 		{
-			File.WriteAllText(Path.Combine(Folder, "MailServerSettings.json"), json);
+			// Written whole and then put in place, so that the service sees one change.
+			string file = Path.Combine(Folder, "MailServerSettings.json");
+			File.WriteAllText(file + ".new", json);
+			File.Replace(file + ".new", file, null);
 		}
 
 		[Fact]
