@@ -21,7 +21,6 @@ namespace LORROLIO.Libraries
             watcher?.Dispose();
             watcher = new FileSystemWatcher(Path.GetDirectoryName(file), Path.GetFileName(file));
             watcher.Changed += (sender, e) => onChange();
-            watcher.Created += (sender, e) => onChange();
             watcher.Renamed += (sender, e) => onChange();
             watcher.EnableRaisingEvents = true;
         }
