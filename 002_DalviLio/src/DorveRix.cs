@@ -138,9 +138,8 @@ namespace DalviLio
 			catch (Exception)
 			{
 				Log.WriteLine(LogLevel.Debug, "Server not available: " + emailService.Server, null);
-				// Blocks the thread for 60 s and ignores the token, so a stop request is seen only
-				// after the wait.
-				Thread.Sleep(60000);
+				// Blocks the thread for 60 s, or until a reload cancels the token.
+				token.WaitHandle.WaitOne(60000);
 				return;
 			}
 			EmailMessage emailMessage = null;
@@ -176,7 +175,7 @@ namespace DalviLio
 					return;
 				}
 				Log.WriteLine(LogLevel.Warn, string.Format("Sending mail with {0} failed: {1}", emailMessage?.EmailServer, exception.Message), exception);
-				Thread.Sleep(60000);
+				token.WaitHandle.WaitOne(60000);
 			}
 		}
 
@@ -186,10 +185,14 @@ namespace DalviLio
 			KeyValuePair<string, string>[] keyValuePairs1 = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("login", emailService.Username), new KeyValuePair<string, string>("password", emailService.PasswordHash) };
 			FormUrlEncodedContent formData1 = new FormUrlEncodedContent(keyValuePairs1);
 			// A two-minute timeout throws, which Poll handles with its 60 s wait.
-			return await (await new HttpClient
+			using (HttpClient client = new HttpClient
 			{
 				Timeout = new TimeSpan(0, 2, 0)
-			}.PostAsync(url, formData1, token)).Content.ReadAsStringAsync();
+			})
+			using (HttpResponseMessage answer = await client.PostAsync(url, formData1, token))
+			{
+				return await answer.Content.ReadAsStringAsync();
+			}
 		}
 
 		private async Task ReportMailSend(EmailService emailService, int messageId, bool success, CancellationToken token)
@@ -199,10 +202,15 @@ namespace DalviLio
 			Log.WriteLine(LogLevel.Info, "Calling url: " + url, null);
 			KeyValuePair<string, string>[] keyValuePairs2 = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("login", emailService.Username), new KeyValuePair<string, string>("password", emailService.PasswordHash), new KeyValuePair<string, string>("mailId", "" + messageId), new KeyValuePair<string, string>("success", success ? "true" : "false") };
 			FormUrlEncodedContent formData2 = new FormUrlEncodedContent(keyValuePairs2);
-			string response = await (await new HttpClient
+			string response;
+			using (HttpClient client = new HttpClient
 			{
 				Timeout = new TimeSpan(0, 2, 0)
-			}.PostAsync(url, formData2, token)).Content.ReadAsStringAsync();
+			})
+			using (HttpResponseMessage answer = await client.PostAsync(url, formData2, token))
+			{
+				response = await answer.Content.ReadAsStringAsync();
+			}
 			Log.WriteLine(LogLevel.Info, "Service notified: " + response, null);
 		}
 
@@ -276,7 +284,8 @@ namespace DalviLio
 				openStreams.Add(resourceStream);
 			}
 			mailMessage.AlternateViews.Add(htmlView);
-			SmtpClient smtpServer = new SmtpClient
+			using (mailMessage)
+			using (SmtpClient smtpServer = new SmtpClient
 			{
 				Port = mailEntrySMTPServer.Port,
 				EnableSsl = mailEntrySMTPServer.EnableSsl,
@@ -284,8 +293,10 @@ namespace DalviLio
 				UseDefaultCredentials = false,
 				Host = mailEntrySMTPServer.Server,
 				Credentials = ((!string.IsNullOrEmpty(mailEntrySMTPServer.Username)) ? new NetworkCredential(mailEntrySMTPServer.Username, mailEntrySMTPServer.Password) : null)
-			};
-			await smtpServer.SendMailAsync(mailMessage, token).ConfigureAwait(false);
+			})
+			{
+				await smtpServer.SendMailAsync(mailMessage, token).ConfigureAwait(false);
+			}
 			foreach (var item in openStreams)
 			{
 				try

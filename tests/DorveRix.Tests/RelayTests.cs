@@ -2,6 +2,7 @@ using EmailQueue;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
@@ -72,6 +73,11 @@ namespace DalviLio.Tests
 			}
 		}
 
+		public static int QueueConnections()
+		{
+			return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.State == TcpState.Established && (c.RemoteEndPoint.Port == 5181 || c.RemoteEndPoint.Port == 5182));
+		}
+
 		public void Dispose()
 		{
 			Smtp.Dispose();
@@ -116,6 +122,9 @@ namespace DalviLio.Tests
 			Assert.Contains("To: \"To\" <to1@example.com>, \"To 2\" <to2@example.com>", mail);
 			Assert.Contains("Cc: \"Cc\" <cc@example.com>", mail);
 			Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("Attached text")), mail);
+			// The queue and report connections are closed once answered; only the next poll's stays open.
+			Thread.Sleep(1000);
+			Assert.InRange(RelayFixture.QueueConnections(), 0, 1);
 		}
 
 		[Fact]
