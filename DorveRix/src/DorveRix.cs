@@ -156,9 +156,9 @@ namespace DalviLio
 						await this.SendMail(emailMessage.EmailServer, emailMessage, token).ConfigureAwait(false);
 						success = true;
 					}
-					catch (Exception evt)
+					catch (Exception error)
 					{
-						Log.WriteLine(LogLevel.Warn, string.Format("Sending mail with {0} failed (i): {1}", emailMessage.EmailServer, evt.Message), evt);
+						Log.WriteLine(LogLevel.Warn, string.Format("Sending mail with {0} failed (i): {1}", emailMessage.EmailServer, error.Message), error);
 					}
 					// A failed send is still reported, with success false. A failure to report
 					// ends up in the outer catch.
@@ -182,14 +182,14 @@ namespace DalviLio
 		private async Task<string> RetreiveMail(EmailService emailService, CancellationToken token)
 		{
 			Uri url = new Uri(Tools.AddSlash(emailService.Server) + "EmailQueue");
-			KeyValuePair<string, string>[] keyValuePairs1 = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("login", emailService.Username), new KeyValuePair<string, string>("password", emailService.PasswordHash) };
-			FormUrlEncodedContent formData1 = new FormUrlEncodedContent(keyValuePairs1);
+			KeyValuePair<string, string>[] keyValuePairs = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("login", emailService.Username), new KeyValuePair<string, string>("password", emailService.PasswordHash) };
+			FormUrlEncodedContent formData = new FormUrlEncodedContent(keyValuePairs);
 			// A two-minute timeout throws, which Poll handles with its 60 s wait.
 			using (HttpClient client = new HttpClient
 			{
 				Timeout = new TimeSpan(0, 2, 0)
 			})
-			using (HttpResponseMessage answer = await client.PostAsync(url, formData1, token))
+			using (HttpResponseMessage answer = await client.PostAsync(url, formData, token))
 			{
 				return await answer.Content.ReadAsStringAsync();
 			}
@@ -200,14 +200,14 @@ namespace DalviLio
 			Log.WriteLine(LogLevel.Debug, "Notifying service of mail delivery", null);
 			Uri url = new Uri(Tools.AddSlash(emailService.Server) + "MailSend");
 			Log.WriteLine(LogLevel.Info, "Calling url: " + url, null);
-			KeyValuePair<string, string>[] keyValuePairs2 = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("login", emailService.Username), new KeyValuePair<string, string>("password", emailService.PasswordHash), new KeyValuePair<string, string>("mailId", "" + messageId), new KeyValuePair<string, string>("success", success ? "true" : "false") };
-			FormUrlEncodedContent formData2 = new FormUrlEncodedContent(keyValuePairs2);
+			KeyValuePair<string, string>[] keyValuePairs = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("login", emailService.Username), new KeyValuePair<string, string>("password", emailService.PasswordHash), new KeyValuePair<string, string>("mailId", "" + messageId), new KeyValuePair<string, string>("success", success ? "true" : "false") };
+			FormUrlEncodedContent formData = new FormUrlEncodedContent(keyValuePairs);
 			string response;
 			using (HttpClient client = new HttpClient
 			{
 				Timeout = new TimeSpan(0, 2, 0)
 			})
-			using (HttpResponseMessage answer = await client.PostAsync(url, formData2, token))
+			using (HttpResponseMessage answer = await client.PostAsync(url, formData, token))
 			{
 				response = await answer.Content.ReadAsStringAsync();
 			}
@@ -237,12 +237,12 @@ namespace DalviLio
 				throw new Exception("HtmlBody not set");
 			}
 			// Builds a log line such as "From: a@x (A) To: [b@y(B)] ".
-			string tms = "From: " + message.From.Address + " (" + message.From.DisplayName + ") To: ";
+			string addresses = "From: " + message.From.Address + " (" + message.From.DisplayName + ") To: ";
 			foreach (EmailAddress to in message.To)
 			{
-				tms = tms + "[" + to.Address + "(" + to.DisplayName + ")] ";
+				addresses = addresses + "[" + to.Address + "(" + to.DisplayName + ")] ";
 			}
-			Log.WriteLine(LogLevel.Debug, "Sending mail to smtp server " + mailEntrySMTPServer.Server + ": " + tms, null);
+			Log.WriteLine(LogLevel.Debug, "Sending mail to smtp server " + mailEntrySMTPServer.Server + ": " + addresses, null);
 			MailMessage mailMessage = new MailMessage
 			{
 				From = new MailAddress(message.From.Address, message.From.DisplayName),
@@ -276,11 +276,11 @@ namespace DalviLio
 			foreach (var resource in message.Resources)
 			{
 				var resourceStream = new System.IO.MemoryStream(Convert.FromBase64String(resource.Data));
-				LinkedResource lr = new LinkedResource(resourceStream, resource.ContentType)
+				LinkedResource linkedResource = new LinkedResource(resourceStream, resource.ContentType)
 				{
 					ContentId = resource.Id
 				};
-				htmlView.LinkedResources.Add(lr);
+				htmlView.LinkedResources.Add(linkedResource);
 				openStreams.Add(resourceStream);
 			}
 			mailMessage.AlternateViews.Add(htmlView);
