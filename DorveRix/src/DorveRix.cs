@@ -52,7 +52,6 @@ namespace DalviLio
 				this.BeginPolling(_pollingToken.Token).ContinueWith((task) =>
 				{
 					Log.WriteLine(LogLevel.Warn, "BeginPolling Error", task.Exception);
-					return;
 				}, TaskContinuationOptions.OnlyOnFaulted);
 			}
 			catch (Exception error)
@@ -123,7 +122,6 @@ namespace DalviLio
 			this.BeginPolling(this._pollingToken.Token).ContinueWith((task) =>
 			{
 				Log.WriteLine(LogLevel.Warn, "Exception: " + task.Exception, task.Exception);
-				return;
 			}, TaskContinuationOptions.OnlyOnFaulted);
 		}
 
@@ -221,10 +219,7 @@ namespace DalviLio
 				throw new Exception("From not set");
 			}
 			// An empty To list also throws, because All returns true for no elements.
-			if (message.To == null || message.To.All((EmailAddress m) =>
-			{
-				return string.IsNullOrEmpty(m.Address);
-			}))
+			if (message.To == null || message.To.All(m => string.IsNullOrEmpty(m.Address)))
 			{
 				throw new Exception("To not set");
 			}
@@ -292,7 +287,7 @@ namespace DalviLio
 				DeliveryMethod = SmtpDeliveryMethod.Network,
 				UseDefaultCredentials = false,
 				Host = mailEntrySMTPServer.Server,
-				Credentials = ((!string.IsNullOrEmpty(mailEntrySMTPServer.Username)) ? new NetworkCredential(mailEntrySMTPServer.Username, mailEntrySMTPServer.Password) : null)
+				Credentials = !string.IsNullOrEmpty(mailEntrySMTPServer.Username) ? new NetworkCredential(mailEntrySMTPServer.Username, mailEntrySMTPServer.Password) : null
 			})
 			{
 				await smtpServer.SendMailAsync(mailMessage, token).ConfigureAwait(false);
